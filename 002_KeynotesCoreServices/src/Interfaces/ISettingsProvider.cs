@@ -1,0 +1,9 @@
+using Keynotes.Core.Models;
+
+namespace Keynotes.Core.Interfaces;
+
+public interface ISettingsProvider
+{
+    SettingsModel Load();
+    void Save(SettingsModel settings);
+}

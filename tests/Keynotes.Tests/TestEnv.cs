@@ -1,0 +1,39 @@
+using System.Runtime.CompilerServices;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Keynotes.Tests;
+
+/// <summary>Points the per-user settings folder at a temporary one and makes scratch folders.</summary>
+internal static class TestEnv
+{
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "keynotes-tests-" + Environment.ProcessId);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        Environment.SetEnvironmentVariable("APPDATA", home);
+    }
+
+    public static string NewDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "keynotes-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    public static string WriteFile(string dir, string name, params string[] lines)
+    {
+        var path = Path.Combine(dir, name);
+        File.WriteAllLines(path, lines);
+        return path;
+    }
+
+    public static readonly string[] SampleLines =
+    {
+        "03\tCONCRETE\t",
+        "03.01\tPROVIDE CAST-IN-PLACE CONCRETE.\t03",
+        "09\tFINISHES\t",
+        "09.01\tPAINT GYPSUM BOARD.\t09",
+    };
+}
