@@ -29,6 +29,26 @@ internal static class TestEnv
         return path;
     }
 
+    /// <summary>The proxy stand-in on a free loopback port.</summary>
+    public static KeynotesProxy.ProxyServer StartProxy(string version = "1.0.0")
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return new KeynotesProxy.ProxyServer(port, version);
+    }
+
+    /// <summary>Fresh settings in the test settings file, changed by edit.</summary>
+    public static Keynotes.Data.SettingsStore Settings(Action<Keynotes.Core.Models.SettingsModel>? edit = null)
+    {
+        var store = new Keynotes.Data.SettingsStore();
+        var settings = new Keynotes.Core.Models.SettingsModel();
+        edit?.Invoke(settings);
+        store.Save(settings);
+        return store;
+    }
+
     public static readonly string[] SampleLines =
     {
         "03\tCONCRETE\t",
