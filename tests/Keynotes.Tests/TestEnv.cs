@@ -11,6 +11,8 @@ internal static class TestEnv
     internal static void Init()
     {
         var home = Path.Combine(Path.GetTempPath(), "keynotes-tests-" + Environment.ProcessId);
+        if (Directory.Exists(home)) Directory.Delete(home, recursive: true);
+        Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         Environment.SetEnvironmentVariable("APPDATA", home);
     }
