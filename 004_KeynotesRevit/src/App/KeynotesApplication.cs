@@ -119,6 +119,7 @@ public class KeynotesApplication : IExternalApplication
         if (panel != null)
         {
             _browserHandler.Panel = panel;
+            CloudSyncHelper.SyncStatusChanged += status => panel.ShowSyncStatus(status.Message);
 
             panel.OnRefreshRequested = () =>
             {

@@ -74,12 +74,12 @@ public class SmartAssignCommand : IExternalCommand
 
                 // Determine target parameter based on element type
                 BuiltInParameter keynoteParamBip;
-                // Element types carry the keynote parameter directly; other elements use the
-                // parameter chosen here.
+                // Element types and other elements both carry their keynote in KEYNOTE_PARAM, the
+                // parameter the usage scans read.
                 if (element is ElementType)
                     keynoteParamBip = BuiltInParameter.KEYNOTE_PARAM;
                 else
-                    keynoteParamBip = BuiltInParameter.ELEM_TYPE_PARAM;
+                    keynoteParamBip = BuiltInParameter.KEYNOTE_PARAM;
 
                 var keynoteParam = element.get_Parameter(keynoteParamBip);
                 // Elements without the parameter are skipped silently.

@@ -42,9 +42,10 @@ namespace Keynotes.Revit.Services
             var collector = new FilteredElementCollector(doc)
                 .WhereElementIsNotElementType();
             // Elements without a keynote parameter, or with it empty, yield null and are skipped
-            // by Tally.
+            // by Tally. Materials are not types and are counted once, by the material pass below.
             foreach (var elem in collector)
-                Tally(elem.get_Parameter(BuiltInParameter.KEYNOTE_PARAM)?.AsString());
+                if (elem is not Material)
+                    Tally(elem.get_Parameter(BuiltInParameter.KEYNOTE_PARAM)?.AsString());
 
             // Type-level: families (keynote is set on the type, not instances)
             var typeCollector = new FilteredElementCollector(doc)

@@ -473,7 +473,8 @@ public sealed class RevitKeynoteService : IRevitKeynoteService
             .WhereElementIsNotElementType()
             .WherePasses(elementFilter);
 
-        foreach (var element in instances)
+        // Materials are listed once, by the material scan below.
+        foreach (var element in instances.Where(e => e is not Material))
             records.Add(CreateUsageRecord(element, "Element"));
 
         // Element Types (Family Types, System Types, etc.)
