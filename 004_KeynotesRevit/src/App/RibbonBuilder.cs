@@ -105,6 +105,10 @@ public static class RibbonBuilder
             "Keynotes.Revit.Commands.MissingKeynotesCommand",
             "Find keynotes used in the model but missing from the keynote file",
             "Missing16", "Missing32");
+        AddButton(panel, "QAReport", "QA\nReport",
+            "Keynotes.Revit.Commands.QAReportCommand",
+            "Check the keynote file against the model: missing, unused, orphaned, empty and duplicate keynotes",
+            "Missing16", "Missing32");
 
         panel.AddSeparator();
 
