@@ -230,7 +230,6 @@ namespace Autodesk.Revit.DB
         public Dictionary<ElementId, string> OwnedByOtherUsers { get; } = new();
 
         internal IEnumerable<Element> Elements => _elements;
-        internal bool HasOpenTransaction => _undo != null;
 
         /// <summary>Adds an element and gives it a new id (stand-in setup; rolled back with an open transaction).</summary>
         public T Add<T>(T element) where T : Element

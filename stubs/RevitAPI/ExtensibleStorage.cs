@@ -8,15 +8,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private static readonly Dictionary<Guid, Schema> Registered = new();
 
-        internal Schema(Guid guid, string name, IReadOnlyDictionary<string, Type> fields)
+        internal Schema(Guid guid, IReadOnlyDictionary<string, Type> fields)
         {
             GUID = guid;
-            SchemaName = name;
             Fields = fields;
         }
 
         public Guid GUID { get; }
-        public string SchemaName { get; }
         internal IReadOnlyDictionary<string, Type> Fields { get; }
 
         public static Schema? Lookup(Guid guid)
@@ -39,15 +37,14 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private readonly Guid _guid;
         private readonly Dictionary<string, Type> _fields = new();
-        private string _name = "";
 
         public SchemaBuilder(Guid guid) => _guid = guid;
 
-        public void SetSchemaName(string name) => _name = name;
+        public void SetSchemaName(string name) { }
         public void SetReadAccessLevel(AccessLevel level) { }
         public void SetWriteAccessLevel(AccessLevel level) { }
         public void AddSimpleField(string name, Type type) => _fields.Add(name, type);
-        public Schema Finish() => Schema.Register(new Schema(_guid, _name, _fields));
+        public Schema Finish() => Schema.Register(new Schema(_guid, _fields));
     }
 
     /// <summary>Field values of one schema; an entity made without a schema is not valid.</summary>

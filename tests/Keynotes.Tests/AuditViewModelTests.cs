@@ -21,7 +21,7 @@ public class AuditViewModelTests
         vm.OnPlaceUserKeynoteRequested = id => calls.Add("place " + id);
         vm.OnRefreshRequested = () => calls.Add("refresh");
 
-        vm.LoadTree(Sample(), "/k.txt");
+        vm.LoadTree(Sample());
         Assert.Equal(new[] { "03", "09" }, vm.Roots.Select(n => n.Id));
         Assert.Equal("03.01", vm.Roots[0].Children.Single().Id);
         Assert.False(vm.ApplyCommand.CanExecute(null));

@@ -18,9 +18,6 @@ public sealed class KeynoteTree
     /// <summary>The first entry with this key, or null.</summary>
     public KeynoteEntry? GetById(string id) => AllEntries.FirstOrDefault(e => e.Id == id);
 
-    public IReadOnlyList<KeynoteEntry> GetChildren(string? parentId) =>
-        AllEntries.Where(e => e.ParentId == parentId).ToList();
-
     /// <summary>Replaces the entry with the same key in its place, or appends a new one.</summary>
     public KeynoteTree AddOrUpdate(KeynoteEntry entry)
     {

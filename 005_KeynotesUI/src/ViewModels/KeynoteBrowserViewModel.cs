@@ -10,7 +10,6 @@ namespace Keynotes.UI.ViewModels;
 public sealed class KeynoteBrowserViewModel : ViewModelBase
 {
     private KeynoteTree _tree = new(Array.Empty<KeynoteEntry>());
-    private string? _filePath;
     private string? _selectedKeynoteId;
     private string _renameText = "";
     private string? _selectionSummary;
@@ -39,7 +38,6 @@ public sealed class KeynoteBrowserViewModel : ViewModelBase
     public RelayCommand PlaceUserKeynoteCommand { get; }
 
     public ObservableCollection<KeynoteNodeViewModel> Roots { get; } = new();
-    public string? FilePath { get => _filePath; private set => SetField(ref _filePath, value); }
     public string? SelectedText => SelectedKeynoteId == null ? null : _tree.GetById(SelectedKeynoteId)?.Text;
     public string? SelectionSummary { get => _selectionSummary; private set => SetField(ref _selectionSummary, value); }
     public string? SyncStatus { get => _syncStatus; set => SetField(ref _syncStatus, value); }
@@ -68,10 +66,9 @@ public sealed class KeynoteBrowserViewModel : ViewModelBase
     }
 
     /// <summary>Shows the tree; the selection stays when its keynote is still in the file.</summary>
-    public void LoadTree(KeynoteTree tree, string path)
+    public void LoadTree(KeynoteTree tree)
     {
         _tree = tree;
-        FilePath = path;
         Roots.Clear();
         foreach (var node in KeynoteNodeViewModel.Build(tree.AllEntries)) Roots.Add(node);
         var keep = SelectedKeynoteId != null && tree.Contains(SelectedKeynoteId) ? SelectedKeynoteId : null;
@@ -79,7 +76,7 @@ public sealed class KeynoteBrowserViewModel : ViewModelBase
         SelectedKeynoteId = keep;
     }
 
-    public void ClearTree() => LoadTree(new KeynoteTree(Array.Empty<KeynoteEntry>()), null!);
+    public void ClearTree() => LoadTree(new KeynoteTree(Array.Empty<KeynoteEntry>()));
 
     /// <summary>Selects the keynote when it is in the tree; returns whether it is.</summary>
     public bool NavigateToKeynote(string keynoteId)

@@ -19,7 +19,6 @@ public sealed class OfficeStandardViewModel : ViewModelBase
     }
 
     public RelayCommand CompareCommand { get; }
-    public string? ProjectPath { get; private set; }
     public IReadOnlyList<MergeDecision> Decisions { get; private set; } = Array.Empty<MergeDecision>();
     public int AddedCount { get; private set; }
     public int RemovedCount { get; private set; }
@@ -30,7 +29,6 @@ public sealed class OfficeStandardViewModel : ViewModelBase
     public void SetProjectData(KeynoteTree tree, string path)
     {
         _projectTree = tree;
-        ProjectPath = path;
         CompareCommand.RaiseCanExecuteChanged();
     }
 

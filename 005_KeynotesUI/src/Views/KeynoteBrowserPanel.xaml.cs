@@ -22,7 +22,7 @@ public partial class KeynoteBrowserPanel : UserControl
     public Action<string, string>? OnRenameRequested { get => ViewModel.OnRenameRequested; set => ViewModel.OnRenameRequested = value; }
     public Action<string>? OnPlaceUserKeynoteRequested { get => ViewModel.OnPlaceUserKeynoteRequested; set => ViewModel.OnPlaceUserKeynoteRequested = value; }
 
-    public void LoadTree(KeynoteTree tree, string path) => ViewModel.LoadTree(tree, path);
+    public void LoadTree(KeynoteTree tree, string path) => ViewModel.LoadTree(tree);
     public void ClearTree() => ViewModel.ClearTree();
     public void NavigateToKeynote(string keynoteId) => ViewModel.NavigateToKeynote(keynoteId);
     public void UpdateSelectionData(string? summary) => ViewModel.UpdateSelectionData(summary);
