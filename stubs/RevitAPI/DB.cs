@@ -462,17 +462,12 @@ namespace Autodesk.Revit.DB
 
     public sealed class ExternalResourceReference
     {
-        private ExternalResourceReference(ExternalResourceType type, ModelPath path)
-        {
-            Type = type;
-            Path = path;
-        }
+        private ExternalResourceReference(ModelPath path) => Path = path;
 
-        public ExternalResourceType Type { get; }
         internal ModelPath Path { get; }
 
         public static ExternalResourceReference CreateLocalResource(Document doc, ExternalResourceType type, ModelPath path, PathType pathType) =>
-            new(type, path);
+            new(path);
     }
 
     public sealed class ExternalFileReference

@@ -85,7 +85,7 @@ namespace Autodesk.Revit.UI
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             if (!RibbonTabs.Contains(tabName)) throw new ArgumentException($"No tab {tabName}.");
-            var panel = new RibbonPanel(tabName, panelName);
+            var panel = new RibbonPanel(panelName);
             RibbonPanels.Add(panel);
             return panel;
         }
@@ -101,13 +101,8 @@ namespace Autodesk.Revit.UI
 
     public sealed class RibbonPanel
     {
-        internal RibbonPanel(string tab, string name)
-        {
-            Tab = tab;
-            Name = name;
-        }
+        internal RibbonPanel(string name) => Name = name;
 
-        public string Tab { get; }
         public string Name { get; }
         public List<PushButtonData> Buttons { get; } = new();
 

@@ -3,7 +3,7 @@ using Keynotes.Core.Models;
 namespace Keynotes.Core.Comparison;
 
 /// <summary>Entries that share one text, in file order.</summary>
-public sealed record DuplicateGroup(string Text, IReadOnlyList<KeynoteEntry> Entries);
+public sealed record DuplicateGroup(IReadOnlyList<KeynoteEntry> Entries);
 
 public static class DuplicateDetector
 {
@@ -15,6 +15,6 @@ public static class DuplicateDetector
         entries.Where(e => !string.IsNullOrWhiteSpace(e.Text))
             .GroupBy(e => e.Text, StringComparer.Ordinal)
             .Where(g => g.Count() > 1)
-            .Select(g => new DuplicateGroup(g.Key, g.ToList()))
+            .Select(g => new DuplicateGroup(g.ToList()))
             .ToList();
 }
