@@ -82,6 +82,32 @@ public class RevitTests
     }
 
     [Fact]
+    public void PreFlightStopsOnAMissingFileAndOnElementsOwnedByOthers()
+    {
+        var doc = new Document("Tower") { IsWorkshared = true };
+        var walls = new[] { "u1", "u2", "u1" }.Select(owner =>
+        {
+            var wall = RevitEnv.Keynoted(doc, "Wall", null);
+            doc.OwnedByOtherUsers[wall.Id] = owner;
+            return wall.Id;
+        }).Append(RevitEnv.Keynoted(doc, "Free wall", null).Id).ToList();
+
+        var missing = PreFlightValidator.Validate(doc, walls, Path.Combine(TestEnv.NewDir(), "none.txt"));
+        Assert.False(missing.CanProceed || missing.IsFileAccessible);
+        Assert.StartsWith("Keynote file not found", missing.FailureReason);
+
+        var owned = PreFlightValidator.Validate(doc, walls, SampleFile());
+        Assert.False(owned.CanProceed);
+        Assert.Equal(walls.Take(3), owned.UneditableElements.Select(u => u.Id));
+        Assert.StartsWith("3 element(s) are not editable", owned.FailureReason);
+        Assert.Single(owned.FailureReason!.Split("u1").Skip(1));
+
+        Assert.True(PreFlightValidator.Validate(doc, walls.Skip(3), null).CanProceed);
+        doc.IsWorkshared = false;
+        Assert.True(PreFlightValidator.Validate(doc, walls, SampleFile()).CanProceed);
+    }
+
+    [Fact]
     public void KeynoteFilePathIsSetReadAndReloaded()
     {
         var doc = new Document("Tower", "/projects/Tower.rvt");
