@@ -198,7 +198,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public enum PostableCommand { KeynoteTag, UserKeynote, ElementKeynote, MaterialKeynote }
+    public enum PostableCommand { UserKeynote }
 
     public sealed class RevitCommandId
     {

@@ -71,7 +71,7 @@ public class AuditViewModelTests
     }
 
     [Fact]
-    public void OfficeStandardComparisonCountsEachKindAndReportsAMissingFile()
+    public void OfficeStandardComparisonCountsEachKindAndThrowsOnAMissingFile()
     {
         var dir = TestEnv.NewDir();
         var office = TestEnv.WriteFile(dir, "office.txt", "03\tCONCRETE\t", "03.01\tPROVIDE FORMED CONCRETE.\t03", "05\tMETALS\t");
@@ -83,9 +83,7 @@ public class AuditViewModelTests
         vm.CompareCommand.Execute(office);
         Assert.Equal((1, 1, 1, 1), (vm.AddedCount, vm.RemovedCount, vm.ModifiedCount, vm.UnchangedCount));
 
-        vm.CompareCommand.Execute(Path.Combine(dir, "missing.txt"));
-        Assert.Equal((0, 0, 0, 0), (vm.AddedCount, vm.RemovedCount, vm.ModifiedCount, vm.UnchangedCount));
-        Assert.StartsWith("Office standard file could not be read", vm.StatusMessage);
+        Assert.Throws<FileNotFoundException>(() => vm.CompareCommand.Execute(Path.Combine(dir, "missing.txt")));
     }
 
     [Fact]

@@ -7,7 +7,7 @@ using Keynotes.UI.App;
 
 namespace Keynotes.Revit.Commands;
 
-/// <summary>The add-in's name, version, licence status and copyright; needs no licence.</summary>
+/// <summary>The add-in's name, version, and licence status; needs no licence.</summary>
 [Transaction(TransactionMode.ReadOnly)]
 public class AboutCommand : IExternalCommand
 {
@@ -18,7 +18,7 @@ public class AboutCommand : IExternalCommand
             var version = typeof(AboutCommand).Assembly.GetName().Version?.ToString(3);
             var status = LicenseGate.GetStatusDescription(ServiceLocator.Resolve<ISettingsProvider>().Load());
             TaskDialog.Show("About Smart Keynotes",
-                $"Smart Keynotes for Revit\nVersion {version}\n\nLicence: {status}\n\nCopyright © Smart Keynotes. All rights reserved.");
+                $"Smart Keynotes for Revit\nVersion {version}\n\nLicence: {status}");
             return Result.Succeeded;
         }
         catch (Exception ex)

@@ -87,6 +87,7 @@ public abstract class BaseAssignKeynoteCommand : IExternalCommand
             // Build a completely fresh ViewModel — no reliance on the cached FileKeynoteService
             var freshVm = new KeynoteManagerViewModel(fileService,
                 keynoteRepository, backupService);
+            freshVm.Saved += (tree, deletedIds) => CloudSyncHelper.SyncToCloud(tree, deletedIds);
 
             var dialog = new KeynoteManagerWindow();
             dialog.DataContext = freshVm;
@@ -226,7 +227,7 @@ public abstract class BaseAssignKeynoteCommand : IExternalCommand
         // Activate the native Keynote Tag command so the user just clicks where to place it.
         try
         {
-            var postableCmd = RevitCommandId.LookupPostableCommandId(PostableCommand.KeynoteTag);
+            var postableCmd = RevitCommandId.LookupPostableCommandId(PostableCommand.UserKeynote);
             // A posted command runs only after this command returns, which is why the tag tool
             // starts once Execute finishes.
             uiApp.PostCommand(postableCmd);

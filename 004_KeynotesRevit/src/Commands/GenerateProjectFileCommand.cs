@@ -371,11 +371,9 @@ public class GenerateProjectFileCommand : IExternalCommand
         Document doc = null)
     {
         // Warn if switching from a cloud-connected model to local
+        var existingCloudId = doc == null ? null : CloudSettingsStorage.GetCloudProjectId(doc);
         if (doc != null)
         {
-            var existingCloudId = CloudSettingsStorage.GetCloudProjectId(doc);
-            // Switching to local does not clear the stored cloud project id. Only the keynote file
-            // path is changed.
             if (existingCloudId.HasValue)
             {
                 var projectName = CloudSettingsStorage.GetCloudProjectName(doc) ?? $"Project #{existingCloudId}";
@@ -423,6 +421,18 @@ public class GenerateProjectFileCommand : IExternalCommand
         // The Revit keynote path is updated only after the file has been written, so a failed
         // generation leaves the model pointing at its old file.
         revitService.SetKeynoteFilePath(savedPath);
+        if (existingCloudId.HasValue)
+        {
+            using (var trans = new Transaction(doc, "Clear Cloud Keynote Project"))
+            {
+                trans.Start();
+                CloudSettingsStorage.ClearCloudProject(doc);
+                trans.Commit();
+            }
+            settings.CloudProjectId = null;
+            settings.CloudCacheFilePath = null;
+            ServiceLocator.Resolve<ISettingsProvider>().Save(settings);
+        }
         NotifyKeynoteFileChanged();
 
         var sourceDesc = GetSourceDescription(source);

@@ -65,6 +65,7 @@ public class SmartAssignCommand : IExternalCommand
             using var trans = new Transaction(uiDoc.Document, "Assign Keynote");
             // One transaction covers all elements, so the whole assignment is a single undo step.
             trans.Start();
+            var assigned = 0;
             foreach (var elId in selection)
             {
                 var element = uiDoc.Document.GetElement(elId);
@@ -86,12 +87,12 @@ public class SmartAssignCommand : IExternalCommand
                 if (keynoteParam is null) continue;
 
                 keynoteParam.Set(keynoteId);
+                assigned++;
             }
 
             trans.Commit();
 
-            // The reported count is the whole selection, including any elements skipped above.
-            TaskDialog.Show("Keynotes", $"Assigned keynote '{keynoteId}' to {selection.Count} element(s).");
+            TaskDialog.Show("Keynotes", $"Assigned keynote '{keynoteId}' to {assigned} element(s).");
 
             return Result.Succeeded;
         }

@@ -57,6 +57,7 @@ public sealed class BrowserPanelHandler : IExternalEventHandler
 
     private static void Apply(UIApplication app, string keynoteId)
     {
+        if (!LicenseGuard.RequireLicense()) return;
         var uiDoc = app.ActiveUIDocument;
         var selected = uiDoc?.Selection.GetElementIds().ToList() ?? new List<ElementId>();
         if (uiDoc == null || selected.Count == 0)
@@ -76,6 +77,7 @@ public sealed class BrowserPanelHandler : IExternalEventHandler
     /// <summary>Saves the keynote's new text with a backup, reloads the keynote table and syncs the cloud.</summary>
     private void Rename(UIApplication app, string keynoteId, string newText)
     {
+        if (!LicenseGuard.RequireLicense()) return;
         var service = new RevitKeynoteService(app);
         var path = service.GetKeynoteFilePath();
         if (string.IsNullOrEmpty(path) || app.ActiveUIDocument == null) return;
@@ -106,7 +108,7 @@ public sealed class BrowserPanelHandler : IExternalEventHandler
     {
         try
         {
-            app.PostCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.KeynoteTag));
+            app.PostCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.UserKeynote));
         }
         catch
         {

@@ -24,7 +24,6 @@ public sealed class OfficeStandardViewModel : ViewModelBase
     public int RemovedCount { get; private set; }
     public int ModifiedCount { get; private set; }
     public int UnchangedCount { get; private set; }
-    public string? StatusMessage { get; private set; }
 
     public void SetProjectData(KeynoteTree tree, string path)
     {
@@ -32,19 +31,10 @@ public sealed class OfficeStandardViewModel : ViewModelBase
         CompareCommand.RaiseCanExecuteChanged();
     }
 
-    /// <summary>A missing or unreadable office file is reported in StatusMessage and counts nothing.</summary>
+    /// <summary>A missing or unreadable office file throws to the caller.</summary>
     private void Compare(string officeStandardPath)
     {
-        try
-        {
-            Decisions = _mergeService.Compare(_projectTree!, _fileService.LoadTree(officeStandardPath));
-            StatusMessage = $"Compared with {officeStandardPath}.";
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Decisions = Array.Empty<MergeDecision>();
-            StatusMessage = $"Office standard file could not be read: {ex.Message}";
-        }
+        Decisions = _mergeService.Compare(_projectTree!, _fileService.LoadTree(officeStandardPath));
         AddedCount = Decisions.Count(d => d.Action == MergeAction.Added);
         RemovedCount = Decisions.Count(d => d.Action == MergeAction.Removed);
         ModifiedCount = Decisions.Count(d => d.Action == MergeAction.Modified);
