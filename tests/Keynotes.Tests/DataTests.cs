@@ -31,6 +31,9 @@ public class DataTests
         var revision = Assert.Single(await repo.GetRevisionHistoryAsync("03.01"));
         Assert.Equal(("Edit", "OLD", "NEW"), (revision.ChangeType, revision.OldValue, revision.NewValue));
         Assert.Single(await repo.GetAllAsync());
+        meta.SpecTitle = "CAST-IN-PLACE CONCRETE";
+        await repo.BulkUpsertAsync(new[] { meta });
+        Assert.Equal("CAST-IN-PLACE CONCRETE", (await repo.GetAsync("03.01"))!.SpecTitle);
 
         await repo.DeleteAsync("03.01");
         Assert.Null(await repo.GetAsync("03.01"));

@@ -100,6 +100,14 @@ ON CONFLICT(keynote_id) DO UPDATE SET
     source_type = @SourceType,
     standard_status = @StandardStatus,
     deprecated_flag = @DeprecatedFlag,
+    spec_section_number = @SpecSectionNumber,
+    spec_title = @SpecTitle,
+    reference_standards = @ReferenceStandards,
+    synonyms = @Synonyms,
+    usage_count = @UsageCount,
+    notes = @Notes,
+    ai_generated_flag = @AIGeneratedFlag,
+    modified_by = @ModifiedBy,
     modified_date = @ModifiedDate",
                 item, tx);
         }
