@@ -82,6 +82,20 @@ public class RevitTests
     }
 
     [Fact]
+    public void AIContextTakesTheProjectCountryFromTheAddress()
+    {
+        var doc = new Document("Tower");
+        var context = new BIMElementContext();
+        doc.ProjectInformation.Address = "100 Main St, Los Angeles, CA 90012";
+        BaseAIAssignKeynoteCommand.ReadProjectLocation(doc, context);
+        Assert.Contains("Project country: United States", context.ToAIContextBlock());
+
+        doc.ProjectInformation.Address = "1 Front St, Toronto, ON, CA M5J 2X2";
+        BaseAIAssignKeynoteCommand.ReadProjectLocation(doc, context);
+        Assert.Equal("Canada", context.ProjectCountry);
+    }
+
+    [Fact]
     public void PreFlightStopsOnAMissingFileAndOnElementsOwnedByOthers()
     {
         var doc = new Document("Tower") { IsWorkshared = true };

@@ -20,7 +20,8 @@ internal static class ProxyClient
         if (body != null) request.Content = JsonContent.Create(body);
         var response = await Http.SendAsync(request, ct);
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"Proxy answered {(int)response.StatusCode}: {await response.Content.ReadAsStringAsync(ct)}");
+            throw new HttpRequestException($"Proxy answered {(int)response.StatusCode}: {await response.Content.ReadAsStringAsync(ct)}",
+                null, response.StatusCode);
         return response;
     }
 }

@@ -251,7 +251,8 @@ public abstract class BaseAIAssignKeynoteCommand : IExternalCommand
         // naming several countries resolves to whichever is tested first.
         if (upper.Contains("UNITED STATES") || upper.Contains(", US") || upper.Contains("USA"))
             return "United States";
-        if (upper.Contains("CANADA") || upper.Contains(", CA "))
+        // ", CA " followed by a ZIP is California, left to the US state + ZIP pattern below.
+        if (upper.Contains("CANADA") || System.Text.RegularExpressions.Regex.IsMatch(upper, @", CA (?!\s*\d{5})"))
             return "Canada";
         if (upper.Contains("UNITED KINGDOM") || upper.Contains(", UK"))
             return "United Kingdom";

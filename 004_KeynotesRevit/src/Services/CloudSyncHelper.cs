@@ -40,8 +40,12 @@ internal static class CloudSyncHelper
     /// <summary>Last sync error message, displayed in the cloud status indicator.</summary>
     public static string? LastSyncError { get; private set; }
 
-    /// <summary>True while a background cloud sync is in progress.</summary>
-    public static bool IsSyncing { get; private set; }
+    /// <summary>True while a background cloud sync is in progress or waiting for an earlier one.</summary>
+    public static bool IsSyncing => Volatile.Read(ref _pendingSyncs) > 0;
+    private static int _pendingSyncs;
+
+    /// <summary>The last sync started; the next one waits for it, so uploads reach the cloud in save order.</summary>
+    private static Task _lastSync = Task.CompletedTask;
 
     /// <summary>Fires when sync status changes (starting, complete, or failed).</summary>
     public static event Action<CloudSyncStatus>? SyncStatusChanged;
@@ -77,17 +81,20 @@ internal static class CloudSyncHelper
             var cloudService = ServiceLocator.Resolve<CloudKeynoteService>();
             int projectId = settings.CloudProjectId.Value;
 
-            // Set before the task starts and cleared in its finally, so it stays true for the
-            // whole upload and delete run.
-            IsSyncing = true;
             LastSyncError = null;
 
             int entryCount = tree.AllEntries.Count;
             NotifyStatus(new CloudSyncStatus { IsSyncing = true, Message = $"Syncing {entryCount} keynotes to cloud..." });
 
+            // Counted as the task starts and uncounted in its finally, so IsSyncing stays true
+            // until the last queued upload and delete run ends.
+            Interlocked.Increment(ref _pendingSyncs);
             // Not awaited. The caller returns at once and the task reports through NotifyStatus.
-            _ = Task.Run(async () =>
+            var previous = _lastSync;
+            _lastSync = Task.Run(async () =>
             {
+                // Waits for the earlier sync to end, whether it succeeded or failed.
+                await Task.WhenAny(previous);
                 try
                 {
                     // Deletions run only after the full upload succeeds. An upload failure skips
@@ -98,10 +105,11 @@ internal static class CloudSyncHelper
                     {
                         foreach (string id in deletedIds)
                         {
-                            // Each delete failure is ignored on its own, so one missing entry
-                            // neither stops the rest nor marks the sync as failed.
+                            // An entry the cloud no longer holds is ignored, so one missing entry
+                            // neither stops the rest nor marks the sync as failed; any other
+                            // failure fails the sync.
                             try { await cloudService.DeleteEntryAsync(projectId, id); }
-                            catch { /* entry may already be gone */ }
+                            catch (System.Net.Http.HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound) { /* entry may already be gone */ }
                         }
                     }
 
@@ -128,7 +136,7 @@ internal static class CloudSyncHelper
                 }
                 finally
                 {
-                    IsSyncing = false;
+                    Interlocked.Decrement(ref _pendingSyncs);
                 }
             });
         }
