@@ -122,7 +122,7 @@ public sealed class ProxyServer : IDisposable
 
     public void Dispose() => _listener.Close();
 
-    private sealed record AIRequest(string? SystemPrompt, string? UserPrompt, string? Model, int MaxTokens, string? LicenseKey);
+    private sealed record AIRequest(string? SystemPrompt, string? UserPrompt);
 
     private sealed record ProjectRequest(string? Name);
 }

@@ -224,7 +224,6 @@ namespace Autodesk.Revit.DB
         public bool IsModelInCloud { get; set; }
         public string? CentralModelPath { get; set; }
         public ProjectInfo ProjectInformation { get; }
-        public ForgeTypeId LengthUnit { get; set; } = UnitTypeId.Feet;
 
         /// <summary>Elements checked out by other users, with the owner's name; all others are not owned.</summary>
         public Dictionary<ElementId, string> OwnedByOtherUsers { get; } = new();
@@ -256,7 +255,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Nothing here is derived from other elements, so there is nothing to recompute.</summary>
         public void Regenerate() { }
 
-        public Units GetUnits() => new(LengthUnit);
+        public Units GetUnits() => new(UnitTypeId.Feet);
 
         public ModelPath? GetWorksharingCentralModelPath() => CentralModelPath == null ? null : new ModelPath(CentralModelPath);
 
@@ -446,17 +445,13 @@ namespace Autodesk.Revit.DB
         public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path.Path;
     }
 
-    public sealed class ExternalResourceType
-    {
-        internal ExternalResourceType(string name) => Name = name;
-        public string Name { get; }
-    }
+    public sealed class ExternalResourceType { }
 
     public static class ExternalResourceTypes
     {
         public static class BuiltInExternalResourceTypes
         {
-            public static ExternalResourceType KeynoteTable { get; } = new("KeynoteTable");
+            public static ExternalResourceType KeynoteTable { get; } = new();
         }
     }
 
@@ -541,7 +536,5 @@ namespace Autodesk.Revit.ApplicationServices
 
         /// <summary>Raised by the host when it opens a document.</summary>
         public void RaiseDocumentOpened(Document doc) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc));
-
-        public void RaiseDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(doc));
     }
 }

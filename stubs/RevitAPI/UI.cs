@@ -95,7 +95,7 @@ namespace Autodesk.Revit.UI
         {
             var data = new DockablePaneProviderData();
             provider.SetupDockablePane(data);
-            _app.Panes[id.Guid] = new DockablePane(title);
+            _app.Panes[id.Guid] = new DockablePane();
         }
     }
 
@@ -106,19 +106,9 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public List<PushButtonData> Buttons { get; } = new();
 
-        public RibbonItem AddItem(PushButtonData data)
-        {
-            Buttons.Add(data);
-            return new RibbonItem(data.Name);
-        }
+        public void AddItem(PushButtonData data) => Buttons.Add(data);
 
         public void AddSeparator() { }
-    }
-
-    public sealed class RibbonItem
-    {
-        internal RibbonItem(string name) => Name = name;
-        public string Name { get; }
     }
 
     public sealed class PushButtonData
@@ -126,14 +116,10 @@ namespace Autodesk.Revit.UI
         public PushButtonData(string name, string text, string assemblyName, string className)
         {
             Name = name;
-            Text = text;
-            AssemblyName = assemblyName;
             ClassName = className;
         }
 
         public string Name { get; }
-        public string Text { get; }
-        public string AssemblyName { get; }
         public string ClassName { get; }
         public string? ToolTip { get; set; }
         public object? Image { get; set; }
@@ -167,8 +153,6 @@ namespace Autodesk.Revit.UI
     public sealed class DockablePane
     {
         private bool _shown;
-        internal DockablePane(string title) => Title = title;
-        public string Title { get; }
         public bool IsShown() => _shown;
         public void Show() => _shown = true;
         public void Hide() => _shown = false;
