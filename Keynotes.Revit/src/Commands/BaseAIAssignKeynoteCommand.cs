@@ -408,9 +408,9 @@ public abstract class BaseAIAssignKeynoteCommand : IExternalCommand
                 existingKeynotes.Add(instKeynote);
 
             // Structural usage (Framing / Posts / Columns / Footings / etc.) — high-value AI signal
-            var struct_ = el.LookupParameter("Structural Usage")?.AsValueString();
-            if (!string.IsNullOrEmpty(struct_))
-                structuralUsages.Add(struct_);
+            var structuralUsage = el.LookupParameter("Structural Usage")?.AsValueString();
+            if (!string.IsNullOrEmpty(structuralUsage))
+                structuralUsages.Add(structuralUsage);
         }
 
         // ElementCount is the number of selected ids, including any that resolved to no element.

@@ -177,12 +177,12 @@ public sealed class RevitKeynoteService : IRevitKeynoteService
 
                         // First path component is the project name
                         var parts = uriNoProtocol.Split(['/', '\\']);
-                        var projectFileName = parts.FirstOrDefault(); // project name
-                        if (!string.IsNullOrEmpty(projectFileName))
+                        var projectName = parts.FirstOrDefault();
+                        if (!string.IsNullOrEmpty(projectName))
                         {
                             foreach (var mount in Directory.GetDirectories(dcRoot))
                             {
-                                var projectDir = Path.Combine(mount, projectFileName);
+                                var projectDir = Path.Combine(mount, projectName);
                                 if (!Directory.Exists(projectDir)) continue;
                                 var candidates = Directory
                                     .EnumerateFiles(projectDir, "*keynote*.txt", SearchOption.AllDirectories)
@@ -307,9 +307,9 @@ public sealed class RevitKeynoteService : IRevitKeynoteService
 
         // A commit can end in a status other than Committed (for example when a failure handler
         // cancels), which is reported as an error instead of being ignored.
-        var status2 = t.Commit();
-        if (status2 != TransactionStatus.Committed)
-            throw new InvalidOperationException($"Failed to set keynote file path. Transaction status: {status2}");
+        var commitStatus = t.Commit();
+        if (commitStatus != TransactionStatus.Committed)
+            throw new InvalidOperationException($"Failed to set keynote file path. Transaction status: {commitStatus}");
     }
 
     // -------------------------------------------------------------------------
