@@ -149,15 +149,13 @@ public abstract class BaseAIAssignKeynoteCommand : IExternalCommand
 
             // Assignment reuses the picker command's static helpers, so parameter choice and
             // transaction handling match in both commands.
-            Result result = Target switch
+            return Target switch
             {
                 KeynoteAssignTarget.Element => BaseAssignKeynoteCommand.AssignToElements(doc, selectedIds, keynoteId),
                 KeynoteAssignTarget.User => HandleUserKeynote(keynoteId, aiVm.ConfirmedText),
                 KeynoteAssignTarget.Material => BaseAssignKeynoteCommand.AssignToMaterials(doc, selectedIds, keynoteId),
                 _ => Result.Cancelled
             };
-
-            return result;
         }
         catch (Exception ex)
         {

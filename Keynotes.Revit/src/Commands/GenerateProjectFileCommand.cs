@@ -304,13 +304,12 @@ public class GenerateProjectFileCommand : IExternalCommand
 
             // Generate file from the selected source into the cache directory
             var cacheDir = GetCloudCacheDir(cloudProject.Id);
-            string localPath;
             // The cache file name comes from the model name, and the folder is keyed by the new
             // project id, so each cloud project gets its own cache file.
             var fileNameWithoutExt = Path.GetFileNameWithoutExtension(projectFileName);
             var fileService = ServiceLocator.Resolve<KeynoteFileService>();
 
-            localPath = GenerateFile(fileService, source, sourceFilePath, settings.OfficeStandardPath, cacheDir, fileNameWithoutExt);
+            var localPath = GenerateFile(fileService, source, sourceFilePath, settings.OfficeStandardPath, cacheDir, fileNameWithoutExt);
 
             // Push the generated file to cloud
             if (source != KeynoteSource.Blank)

@@ -73,16 +73,9 @@ public class SmartAssignCommand : IExternalCommand
                 // loop.
                 if (element is null) continue;
 
-                // Determine target parameter based on element type
-                BuiltInParameter keynoteParamBip;
                 // Element types and other elements both carry their keynote in KEYNOTE_PARAM, the
                 // parameter the usage scans read.
-                if (element is ElementType)
-                    keynoteParamBip = BuiltInParameter.KEYNOTE_PARAM;
-                else
-                    keynoteParamBip = BuiltInParameter.KEYNOTE_PARAM;
-
-                var keynoteParam = element.get_Parameter(keynoteParamBip);
+                var keynoteParam = element.get_Parameter(BuiltInParameter.KEYNOTE_PARAM);
                 // Elements without the parameter are skipped silently.
                 if (keynoteParam is null) continue;
 
