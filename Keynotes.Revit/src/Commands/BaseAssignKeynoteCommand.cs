@@ -84,7 +84,7 @@ public abstract class BaseAssignKeynoteCommand : IExternalCommand
             var keynoteRepository = ServiceLocator.Resolve<IKeynoteRepository>();
             var backupService = ServiceLocator.Resolve<IBackupService>();
 
-            // Build a completely fresh ViewModel — no reliance on the cached FileKeynoteService
+            // Build a completely fresh ViewModel — no reliance on the cached KeynoteFileService
             var freshVm = new KeynoteManagerViewModel(fileService,
                 keynoteRepository, backupService);
             freshVm.Saved += (tree, deletedIds) => CloudSyncHelper.SyncToCloud(tree, deletedIds);
